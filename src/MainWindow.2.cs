@@ -103,8 +103,8 @@ namespace WorkMonitor {
  <WrapPanel Name='pageFooter' Margin='0,15,0,0'><TextBlock Name='footer' Foreground='#b6c4ce' TextWrapping='Wrap' MaxWidth='{Binding ActualWidth, ElementName=pageFooter}' VerticalAlignment='Center' Margin='0,0,15,8'/><Button Name='open' Margin='0,0,0,8' VerticalAlignment='Center'/></WrapPanel>
 </StackPanel></ScrollViewer></Grid>");
    Grid grid=(Grid)Content;
-   // The quota refresh button and the 30-second quota timer share RefreshQuotas.
-   quotaScroll=(ScrollViewer)grid.FindName("quotaScroll");quotaCards=(WrapPanel)grid.FindName("quotaCards");quotaTitle=(TextBlock)grid.FindName("quotaTitle");quotaStamp=(TextBlock)grid.FindName("quotaStamp");quotaSummary=(TextBlock)grid.FindName("quotaSummary");quotaButton=(Button)grid.FindName("quotaButton");quotaRefresh=(Button)grid.FindName("quotaRefresh");quotaRefresh.Click+=async delegate {await RefreshQuotas();};quotaButton.Click+=delegate {ShowQuotas();};
+   // The quota refresh button and the 30-second quota timer share QuotaRefresh_Click.
+   quotaScroll=(ScrollViewer)grid.FindName("quotaScroll");quotaCards=(WrapPanel)grid.FindName("quotaCards");quotaTitle=(TextBlock)grid.FindName("quotaTitle");quotaStamp=(TextBlock)grid.FindName("quotaStamp");quotaSummary=(TextBlock)grid.FindName("quotaSummary");quotaButton=(Button)grid.FindName("quotaButton");quotaRefresh=(Button)grid.FindName("quotaRefresh");quotaRefresh.Click+=async delegate {await QuotaRefresh_Click(null,null);};quotaButton.Click+=delegate {ShowQuotas();};
    // Fixture windows always show the startup option unchecked and never write the startup entry.
    startupOption=(CheckBox)grid.FindName("startupOption");startupOption.IsChecked=!fixture && StartupEnabled(StartupKey,StartupName);startupOption.Click+=delegate{
     if(fixture)return;
@@ -114,8 +114,8 @@ namespace WorkMonitor {
     try{WriteStartup(current,StartupKey,StartupName);}
     catch(Exception error){startupOption.IsChecked=!current;MessageBox.Show(this,(english?"Could not change automatic startup: ":"Le lancement automatique n’a pas pu être modifié : ")+error.Message,"Work Monitor",MessageBoxButton.OK,MessageBoxImage.Warning);}
    };
-   // A manual check passes true, and the five-minute timer passes false.
-   update=(Button)grid.FindName("update");updateStatus=(TextBlock)grid.FindName("updateStatus");update.Click+=async delegate {await CheckForUpdate(true);};
+   // A manual check passes true and prompts; the five-minute timer passes false and stays silent.
+   update=(Button)grid.FindName("update");updateStatus=(TextBlock)grid.FindName("updateStatus");update.Click+=async delegate {await UpdateNow(true,false);};
    subtitle=(TextBlock)grid.FindName("subtitle");badge=(TextBlock)grid.FindName("badge");state=(TextBlock)grid.FindName("state");estimated=(TextBlock)grid.FindName("estimated");count=(TextBlock)grid.FindName("count");coverage=(TextBlock)grid.FindName("coverage");footer=(TextBlock)grid.FindName("footer");labelMinutes=(TextBlock)grid.FindName("labelMinutes");hours=(TextBox)grid.FindName("hours");seconds=(TextBox)grid.FindName("seconds");labelHours=(TextBlock)grid.FindName("labelHours");labelSeconds=(TextBlock)grid.FindName("labelSeconds");delayError=(TextBlock)grid.FindName("delayError");minutes=(TextBox)grid.FindName("minutes");search=(TextBox)grid.FindName("search");arm=(Button)grid.FindName("arm");cancel=(Button)grid.FindName("cancel");
    folder=(Button)grid.FindName("folder");open=(Button)grid.FindName("open");language=(ComboBox)grid.FindName("language");table=(DataGrid)grid.FindName("table");conversationTabs=(TabControl)grid.FindName("conversationTabs");localTab=(TabItem)grid.FindName("localTab");chatTab=(TabItem)grid.FindName("chatTab");chatTable=(DataGrid)grid.FindName("chatTable");chatNote=(TextBlock)grid.FindName("chatNote");
    // Changing the selected tab must repaint the table it shows.
@@ -152,8 +152,11 @@ namespace WorkMonitor {
    // A minimized window hides to the tray only when that option is on. Any other state is
    // remembered so a restore from the tray returns to it.
    StateChanged+=delegate{if(WindowState==WindowState.Minimized){if(minimizeToTray && (!fixture || auditLifecycle))Hide();}else restoreState=WindowState;};
-   // Outside fixtures, the window is moved back onto a visible screen once it has loaded.
-   Loaded+=delegate{if(!fixture)EnsureOnScreen();};
+   // Outside fixtures, the window is moved back onto a visible screen once it has loaded, and a
+   // --tray start then hides it to the notification area.
+   Loaded+=delegate{if(!fixture){EnsureOnScreen();InitializeStartupWindow();}};
+   // A second launch posts InstanceWindow.RestoreMessage; WindowHook receives it once the handle exists.
+   SourceInitialized+=delegate{System.Windows.Interop.HwndSource.FromHwnd(new System.Windows.Interop.WindowInteropHelper(this).Handle).AddHook(WindowHook);};
    Translate();
    pageScroll=(ScrollViewer)grid.FindName("pageScroll");page=(StackPanel)grid.FindName("page");
    pageHeader=(FrameworkElement)grid.FindName("pageHeader");pageToolbar=(FrameworkElement)grid.FindName("pageToolbar");pageStop=(FrameworkElement)grid.FindName("pageStop");pageFooter=(FrameworkElement)grid.FindName("pageFooter");
@@ -165,15 +168,15 @@ namespace WorkMonitor {
    if(preview){quotas=QuotaParser.Parse(new JavaScriptSerializer().DeserializeObject("{\"rateLimits\":{\"limitId\":\"codex\",\"planType\":\"plus\",\"primary\":{\"usedPercent\":35,\"windowDurationMins\":300,\"resetsAt\":1791620000}}}"),new JavaScriptSerializer().DeserializeObject("{\"summary\":{\"lifetimeTokens\":1234567},\"dailyUsageBuckets\":[{\"startDate\":\"2026-10-09\",\"tokens\":12345}]}"),null,new DateTime(2026,10,9));quotas.ReadAt=DateTime.Now;SetUpdateStatus("current","0.4.28");InitFixtures();latest=new Snapshot{Complete=true,Rows=samples};Translate();Render();return;}
    // Sessions are rescanned every second, quotas every 30 seconds, and updates are checked every
    // five minutes.
-   timer.Interval=TimeSpan.FromSeconds(1);timer.Tick+=async delegate{await Scan();};timer.Start();
-   quotaTimer.Interval=TimeSpan.FromSeconds(30);quotaTimer.Tick+=async delegate{await RefreshQuotas();};quotaTimer.Start();
-   updateTimer.Interval=TimeSpan.FromMinutes(5);updateTimer.Tick+=async delegate{await CheckForUpdate(false);};updateTimer.Start();
+   timer.Interval=TimeSpan.FromSeconds(1);timer.Tick+=async delegate{await SampleAsync();};timer.Start();
+   quotaTimer.Interval=TimeSpan.FromSeconds(30);quotaTimer.Tick+=async delegate{await QuotaRefresh_Click(null,null);};quotaTimer.Start();
+   updateTimer.Interval=TimeSpan.FromMinutes(5);updateTimer.Tick+=async delegate{await UpdateNow(false,true);};updateTimer.Start();
    // An enabled startup entry is rewritten on every launch and failures are ignored. A hidden
    // start keeps the window shown but fully transparent and out of the taskbar.
    if(startupOption.IsChecked==true)try{WriteStartup(true,StartupKey,StartupName);}catch{}if(startHidden){Opacity=0;ShowInTaskbar=false;}
    // The first scan runs as soon as the window loads. An update check is made right away only when
    // the state database is missing.
-   Loaded+=async delegate{await Scan();if(latest.Error=="NO_STATE_DB")await CheckForUpdate(false);};
+   Loaded+=async delegate{await SampleAsync();if(latest.Error=="NO_STATE_DB")await UpdateNow(false,startHidden);};
   }
  }
 }

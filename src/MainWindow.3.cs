@@ -114,20 +114,6 @@ public sealed partial class MainWindow : Window
         try { Directory.CreateDirectory(Path.GetDirectoryName(settings)); File.WriteAllText(settings,(english?"en":"fr")+"\n"+root+"\n"+(minimizeToTray?"tray":"taskbar"),System.Text.Encoding.UTF8); }
         catch {}
     }
-    async Task PollQuotas()
-    {
-        var item = await QuotaReader.ReadAsync(QuotaReader.DefaultTimeoutMilliseconds);
-        if (closed) return;
-        // When the token read fails, the previous token totals and daily history are carried over
-        // and the error is cleared, so a brief failure does not blank those figures.
-        if (item.TokenError.Length>0) { item.TodayTokens = quotas.TodayTokens; item.TotalTokens = quotas.TotalTokens; item.Days = quotas.Days; item.TokenError = ""; }
-        // When the quota read fails after at least one earlier success, the previous windows,
-        // credits and plan are kept and marked Stale; with no earlier read, the error is shown
-        // instead.
-        if (item.Error.Length>0 && quotas.ReadAt.HasValue) { item.Windows=quotas.Windows; item.Credits=quotas.Credits; item.Plan=quotas.Plan; item.Stale=true; }
-        quotas = item;
-        RenderQuotas();
-    }
     string Number(long? value)
     {
         if (!value.HasValue) return T("indisponible","unavailable");
@@ -227,27 +213,6 @@ public sealed partial class MainWindow : Window
         update.Background=ready?B("#d8bb88"):Brushes.Transparent; update.Foreground=ready?B("#101b24"):B("#b6c4ce"); update.FontWeight=ready?FontWeights.SemiBold:FontWeights.Normal;
         updateStatus.Text = updateMessage=="checking"?T("Recherche d’une mise à jour…","Checking for updates…"):updateMessage=="current"?T("Version à jour : ","Up to date: ")+updateVersion:updateMessage=="available"?T("Version disponible : ","Available version: ")+updateVersion:updateMessage=="downloading"?T("Téléchargement et vérification…","Downloading and verifying…"):updateMessage=="failed"?T("Mise à jour indisponible. Réessayez avec le bouton.","Update unavailable. Retry with the button."):"";
     }
-    async Task CheckUpdate(bool manual,bool silent=false)
-    {
-        // A manual check does not show "checking", and outcomes other than "available" are shown
-        // only for manual checks; an automatic check that finds nothing clears the status line.
-        if (!manual) SetUpdateStatus("checking", "");
-        var info = await AutoUpdater.CheckAsync();
-        if (closed||fixture) return;
-        if (info == null) { SetUpdateStatus(manual?"failed":"", ""); return; }
-        bool newer = Updates.IsNewer(AutoUpdater.Version(), info.Version);
-        if (!newer) { SetUpdateStatus(manual?"current":"", info.Version); return; }
-        SetUpdateStatus("available", info.Version);
-        BringToFront();
-        // OK is the default button. Any other answer leaves the status at "available", so the
-        // update button stays highlighted.
-        if (!silent && MessageBox.Show(T("Mettre à jour Work Monitor ?","Update Work Monitor?")+"\n"+T("Version disponible : ","Available version: ")+info.Version,T("Mise à jour disponible","Update available"),MessageBoxButton.OKCancel,MessageBoxImage.Question, MessageBoxResult.OK)!=MessageBoxResult.OK) return;
-        SetUpdateStatus("downloading", info.Version);
-        // After a successful install, the pending shutdown is cancelled and the action cleared
-        // before the app exits, so updating never turns the PC off.
-        try { await AutoUpdater.InstallAsync(info); stop.Cancel(); closed=true; shutdownAction=null; Application.Current.Shutdown(); }
-        catch (Exception e) { SetUpdateStatus("failed", ""); if (!silent) MessageBox.Show(Updates.ErrorText(e),T("Mise à jour impossible","Update failed")); }
-    }
     string T(string fr,string en) { return english ? en : fr; }
     public static Brush B(string color) { return (Brush)new BrushConverter().ConvertFromString(color); }
     void InitFixtures()
@@ -268,26 +233,6 @@ public sealed partial class MainWindow : Window
         hours.ToolTip=T("Entier positif ou nul","Non-negative integer");minutes.ToolTip=seconds.ToolTip=T("Entier de 0 à 59","Integer from 0 to 59");arm.Content=T("Stop PC","Stop PC");cancel.Content=T("Annuler l’arrêt","Cancel shutdown");open.Content=T("Ouvrir la conversation ↗","Open conversation ↗");search.ToolTip=T("Rechercher une conversation","Search conversations");
         var headers=english?new[]{"Active","Conversation","Project","Source","Status"}:new[]{"Actif","Conversation","Projet","Source","État"};
         for(int i=0;i<headers.Length;i++) { table.Columns[i].Header=headers[i]; chatTable.Columns[i].Header=headers[i]; }
-    }
-    async Task Poll()
-    {
-        if(fixture||closing||closed)return;
-        double now=clock.Elapsed.TotalSeconds; Snapshot result;
-        // The default filter counts Active rows. It is set only if no filter is already assigned.
-        if(ce==null)ce=r=>r.State==Activity.Active;
-        // The collection starts before the local refresh so that both run in parallel; the local
-        // sessions are rescanned at most once every 10 seconds.
-        Task<Snapshot> t=Task.Run(()=>Monitor.Collect(SelectedRoot,local.Page(SelectedRoot),english)); Task<List<Conversation>> refresh=null;
-        if(now-local.Updated>10&&await Task.Run(()=>LocalSessions.Refresh(local,now)))refresh=Task.Run(()=>LocalSessions.Collect(local));
-        if(refresh!=null) local.Rows=await refresh;
-        result=await t;
-        if(closed)return;
-        // Local rows are merged into the collected snapshot, the combined list is sorted, and only
-        // then is the active count taken, so the count includes local sessions.
-        result.Rows.AddRange(local.Rows); result.Rows.Sort(Row.Compare); result.Active=result.Rows.Count(ce);
-        ProcessSnapshot(result,now);Task<bool> lo=Task.Run(()=>LocalSessions.ReloadCustomTitles(local.Rows,false));
-        // Rows are rendered again only when reloading custom titles reports a change.
-        if(await lo)Render();
     }
     void ProcessSnapshot(Snapshot data,double now)
     {

@@ -223,11 +223,6 @@ public sealed partial class MainWindow : Window{
   table.Columns[1].Width=new DataGridLength(Math.Max(260,Width-570));
   // Measure and arrange are explicit because the window may never have been shown, and rendering
   // an unlaid-out tree gives an empty image.
-  root.Measure(new WinMedia.Size(Width,Height));root.Arrange(new Rect(0,0,Width,Height));root.UpdateLayout();
+  root.Measure(new System.Windows.Size(Width,Height));root.Arrange(new Rect(0,0,Width,Height));root.UpdateLayout();
   var bitmap=new RenderTargetBitmap((int)Width,(int)Height,96,96,WinMedia.PixelFormats.Pbgra32);bitmap.Render(root);var e=new PngBitmapEncoder();e.Frames.Add(BitmapFrame.Create(bitmap));using(var f=File.Create(path))e.Save(f); }
-
- /// <summary>
- /// This yields only direct children; callers must recurse to walk deeper.
- /// </summary>
- static IEnumerable<System.Windows.DependencyObject> VisualChildren(System.Windows.DependencyObject parent){ int n=WinMedia.VisualTreeHelper.GetChildrenCount(parent); for(int i=0;i<n;i++)yield return WinMedia.VisualTreeHelper.GetChild(parent,i); }
 }}

@@ -124,13 +124,13 @@ public sealed partial class MainWindow : Window {
   }
 
   async void CheckUpdateClick(object sender, RoutedEventArgs e) {
-    await CheckUpdate(true, false);
+    await UpdateNow(true, false);
   }
 
   void QuotaInfoClick(object sender, RoutedEventArgs e) { ShowQuotas(); }
 
   async void QuotaRefreshClick(object sender, RoutedEventArgs e) {
-    await PollQuotas();
+    await QuotaRefresh_Click(sender, e);
   }
 
   /// <summary>
@@ -214,7 +214,7 @@ public sealed partial class MainWindow : Window {
 
   void TraySettingsClick(object sender, RoutedEventArgs e) { OpenTraySettings(); }
 
-  void StateChanged(object sender, EventArgs e) {
+  void WindowStateChanged(object sender, EventArgs e) {
     if (WindowState == WindowState.Minimized) { if (minimizeToTray && (!fixture || auditLifecycle)) Hide(); }
     else restoreState = WindowState;
   }
@@ -232,17 +232,17 @@ public sealed partial class MainWindow : Window {
     // The quota poll is started first and awaited last, so it runs alongside the conversation poll
     // and the update check instead of delaying them.
     if (!InitializeStartupWindow()) return;
-    Task quotaPoll = PollQuotas();
-    await Poll();
-    await CheckUpdate(false, startHidden);
+    Task quotaPoll = QuotaRefresh_Click(null, null);
+    await SampleAsync();
+    await UpdateNow(false, startHidden);
     await quotaPoll;
   }
 
-  async void TimerTick(object sender, EventArgs e) { await Poll(); }
+  async void TimerTick(object sender, EventArgs e) { await SampleAsync(); }
 
-  async void QuotaTimerTick(object sender, EventArgs e) { await PollQuotas(); }
+  async void QuotaTimerTick(object sender, EventArgs e) { await QuotaRefresh_Click(null, null); }
 
-  async void UpdateTimerTick(object sender, EventArgs e) { await CheckUpdate(false, true); }
+  async void UpdateTimerTick(object sender, EventArgs e) { await UpdateNow(false, true); }
 
   IntPtr WindowHook(IntPtr hwnd, int message, IntPtr wParam, IntPtr lParam, ref bool handled) {
     if (message == InstanceWindow.RestoreMessage) {

@@ -43,10 +43,10 @@ namespace WorkMonitor {
         /// runs and they will keep launching.
         /// </summary>
         const string StartupName="Bramevex.WorkMonitor";
-        readonly StopController stop;readonly Stopwatch clock;readonly DispatcherTimer timer;
+        readonly StopController stop=new StopController();readonly Stopwatch clock=Stopwatch.StartNew();readonly DispatcherTimer timer=new DispatcherTimer();
     readonly DispatcherTimer quotaTimer=new DispatcherTimer(),updateTimer=new DispatcherTimer();
     ScrollViewer pageScroll;StackPanel page;FrameworkElement pageHeader,pageToolbar,pageStop,pageFooter;bool responsiveQueued;
-    ScrollViewer quotaScroll;WrapPanel quotaCards;TextBlock quotaTitle,quotaStamp;QuotaSource quotaSource=QuotaSource.Official;QuotaSnapshot quotas;bool quotaBusy;
+    ScrollViewer quotaScroll;WrapPanel quotaCards;TextBlock quotaTitle,quotaStamp;QuotaSource quotaSource=QuotaSource.Official;QuotaSnapshot quotas=new QuotaSnapshot();
     /// <summary>
     /// Null until the first icon is applied, so the first state change always updates;
     /// lastShellActivity starts at -1 to mark no activity seen yet.
@@ -55,18 +55,17 @@ namespace WorkMonitor {
     /// <summary>
     /// shellAppliedState stays null until an icon has been set, which forces the first apply.
     /// </summary>
-    string shellGreenIcon,shellRedIcon;bool? shellAppliedState;string shellIconError;
+    string shellGreenIcon,shellRedIcon;bool? shellAppliedState;string shellIconError="";
         Forms.NotifyIcon tray;Icon trayRed,trayGreen,taskRedSmall,taskRedBig,taskGreenSmall,taskGreenBig;
         Forms.ToolStripMenuItem trayOpen,trayQuit,trayMinimize;CheckBox startupOption;
         /// <summary>
         /// allowExit separates a real quit from a close that should only hide the window to the
         /// tray.
         /// </summary>
-        bool minimizeToTray,startHidden,startupInitialized,auditLifecycle,allowExit;WindowState restoreState;
-        LocalSource local;Snapshot latest;Snapshot chatCatalog;bool english;bool busy,closed,updating,checkingUpdate,updatePrompt;bool fixture;bool chatBusy;
-        ChatGptRelayResult chatRelay;Action shutdownAction;string shutdownError;
-        string updateMessage,updateVersion;readonly List<Conversation> samples;string root,settings,errors;
-    double lastChatPoll;
+        bool minimizeToTray=true,startHidden,startupInitialized,auditLifecycle,allowExit;WindowState restoreState;
+        LocalSource local;Snapshot latest=new Snapshot();Snapshot chatCatalog=new Snapshot{Error="CHATGPT_LOADING"};bool english;bool updatePrompt;bool fixture;
+        ChatGptRelayResult chatRelay;Action shutdownAction;string shutdownError="";
+        string updateMessage,updateVersion;readonly List<Conversation> samples=new List<Conversation>();string root,settings=System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"WorkMonitor","settings.txt"),errors="";
         // Controls
         TextBlock subtitle,badge,state,estimated,count,coverage,footer;TextBlock labelMinutes,labelHours,labelSeconds,delayError;
     TextBox hours,minutes,seconds,search;Button arm,cancel,folder,open,update,fullscreenButton,traySettingsButton;

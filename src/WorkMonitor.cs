@@ -42,6 +42,7 @@ namespace WorkMonitor
    try
    {
     var db = Path.Combine(Root, "state_5.sqlite");
+    if (!File.Exists(db)) { s.Error = "NO_STATE_DB"; return s; }
     // Older databases have no history_mode column, so the query below substitutes the literal
     // 'legacy'. That keeps every row at nine columns, and index 8 is always the mode.
     bool historyMode = Sqlite.Query(db, "PRAGMA table_info(threads)", 6).Any(c => c[1] == "history_mode");
@@ -243,6 +244,10 @@ namespace WorkMonitor
  {
   readonly object gate = new object(); readonly string root; readonly JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 8388608 }; Process server; Task<string> pendingLine; int nextId; volatile bool disposed;
   public QuotaSource(string codexRoot) { root = codexRoot; }
+  /// <summary>
+  /// The source for the default Codex folder, %USERPROFILE%\.codex; the server starts only on the first Read.
+  /// </summary>
+  public static QuotaSource Official { get { return new QuotaSource(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".codex")); } }
   public static string FindCodex()
   {
    var local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
