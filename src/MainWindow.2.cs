@@ -163,12 +163,14 @@ namespace WorkMonitor {
    // Any size change in the window, its scroll area or its main sections, a tab switch, or a
    // resize of the chat note queues one responsive layout pass.
    foreach(FrameworkElement fit in new FrameworkElement[]{pageHeader,pageToolbar,pageStop,pageFooter})fit.SizeChanged+=delegate{QueueResponsiveLayout();};SizeChanged+=delegate{QueueResponsiveLayout();};Loaded+=delegate{QueueResponsiveLayout();};pageScroll.SizeChanged+=delegate{QueueResponsiveLayout();};conversationTabs.SelectionChanged+=delegate{QueueResponsiveLayout();};chatNote.SizeChanged+=delegate{QueueResponsiveLayout();};
+   // The sampling timer is joined here, so a fixture window started by a check samples its rows.
+   timer.Tick+=TimerTick;
    // Preview fills in fixed sample quotas, update status and rows, then returns before any timer
    // starts, so it never scans, polls quotas or checks for updates.
    if(preview){quotas=QuotaParser.Parse(new JavaScriptSerializer().DeserializeObject("{\"rateLimits\":{\"limitId\":\"codex\",\"planType\":\"plus\",\"primary\":{\"usedPercent\":35,\"windowDurationMins\":300,\"resetsAt\":1791620000}}}"),new JavaScriptSerializer().DeserializeObject("{\"summary\":{\"lifetimeTokens\":1234567},\"dailyUsageBuckets\":[{\"startDate\":\"2026-10-09\",\"tokens\":12345}]}"),null,new DateTime(2026,10,9));quotas.ReadAt=DateTime.Now;SetUpdateStatus("current","0.4.28");InitFixtures();latest=new Snapshot{Complete=true,Rows=samples};Translate();Render();return;}
    // Sessions are rescanned every second, quotas every 30 seconds, and updates are checked every
    // five minutes.
-   timer.Interval=TimeSpan.FromSeconds(1);timer.Tick+=async delegate{await SampleAsync();};timer.Start();
+   timer.Interval=TimeSpan.FromSeconds(1);timer.Start();
    quotaTimer.Interval=TimeSpan.FromSeconds(30);quotaTimer.Tick+=async delegate{await QuotaRefresh_Click(null,null);};quotaTimer.Start();
    updateTimer.Interval=TimeSpan.FromMinutes(5);updateTimer.Tick+=async delegate{await UpdateNow(false,true);};updateTimer.Start();
    // An enabled startup entry is rewritten on every launch and failures are ignored. A hidden

@@ -155,7 +155,7 @@ public sealed partial class MainWindow : Window {
     // The cards narrow to the row but never get a height limit, so they keep their full content.
     foreach (FrameworkElement card in quotaCards.Children) card.Width = Math.Max(0, Math.Min(225, quotaScroll.ActualWidth - card.Margin.Left - card.Margin.Right));
     DataGrid list = conversationTabs.SelectedIndex == 1 ? chatTable : table;
-    if (list.ActualHeight <= 0) return;
+    if (!list.IsVisible) return;
     // Everything in the tabs but the list: headers, the count and search row and, on the ChatGPT
     // tab, the note. The list always keeps 120 below it, so the note cannot push it out.
     double chrome = conversationTabs.ActualHeight - list.ActualHeight;
@@ -233,7 +233,8 @@ public sealed partial class MainWindow : Window {
     Show(); WindowState = WindowState.Normal; Left = -30000; Top = -30000;
     EnsureOnScreen();
     int primary; Rect[] areas = ScreenAreas(out primary); Rect bounds = new Rect(Left, Top, Width, Height);
-    check(areas.Any(a => a.Contains(bounds)), "window placed off every screen comes back onto one");
+    // One unit of slack for the rounding of device pixels to WPF units.
+    check(areas.Any(a => { a.Inflate(1, 1); return a.Contains(bounds); }), "window placed off every screen comes back onto one");
     Rect[] screens = { new Rect(0, 0, 1920, 1040), new Rect(1920, 0, 1280, 984) };
     check(VisibleBounds.Recover(new Rect(100, 100, 800, 600), screens, 0) == new Rect(100, 100, 800, 600), "bounds inside a screen are kept");
     check(VisibleBounds.Recover(new Rect(2900, 500, 800, 600), screens, 0) == new Rect(2400, 384, 800, 600), "partly visible bounds are clamped into the screen they overlap most");
