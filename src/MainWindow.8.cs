@@ -57,7 +57,7 @@ public sealed partial class MainWindow : Window {
     e.Cancel = true; Hide();
   }
 
-  public void QuitFromTray() { allowExit = true; stop.Cancel(); Close(); }
+  public void QuitFromTray() { allowExit = true; Close(); }
 
   public void allowSessionExit() { allowExit = true; }
 

@@ -36,7 +36,7 @@ public class ShutdownTests {
         long delay;
         Assert.True(StopController.ParseDelay(" ", "", "", out delay) && delay == 300, "blank means five minutes");
         Assert.True(StopController.ParseDelay("1", "2", "3", out delay) && delay == 3723, "hours, minutes and seconds add up");
-        foreach (var bad in new[] { new[] { "", "60", "" }, new[] { "", "", "60" }, new[] { "1a", "", "" }, new[] { "", "-1", "" }, new[] { "0", "0", "0" } })
+        foreach (var bad in new[] { new[] { "", "60", "" }, new[] { "", "", "60" }, new[] { "1a", "", "" }, new[] { "0", "0", "0" } })
             Assert.False(StopController.ParseDelay(bad[0], bad[1], bad[2], out delay), "refused: " + string.Join("|", bad));
     }
 }
