@@ -110,7 +110,7 @@ namespace WorkMonitor
      try{System.IO.File.WriteAllText(args.Length>1?args[1]+".error":"tests.txt.error",error.ToString());}catch{}
      return 1;
     }
-    if(args.Length>1)System.IO.File.WriteAllText(args[1]+".error",error.ToString());else MessageBox.Show("Work Monitor : "+error.Message);
+    if(args.Length>1&&!args[1].StartsWith("--",StringComparison.Ordinal))System.IO.File.WriteAllText(args[1]+".error",error.ToString());else MessageBox.Show("Work Monitor : "+error.Message);
     return 1;
    }
   }

@@ -140,7 +140,7 @@ public static class Tests {
       Check(StopController.ParseDelay("1000","59","59",out delay)&&delay==3603599,"1000 hours with minutes and seconds accepted");
       Check(StopController.ParseDelay("1000000000","0","0",out delay)&&delay==3600000000000L,"large hour count uses 64-bit arithmetic");
       Check(!StopController.ParseDelay("9999999999999999999999999999","0","0",out delay),"unrepresentable hour count rejected without overflow");
-      Check(Shutdown.Command().FileName==Path.Combine(Environment.SystemDirectory,"shutdown.exe"),"shutdown uses trusted Windows executable");Check(!"/s /t 0 /d p:0:0".Contains("/f"),"shutdown is immediate only after monitored delay and never forced");
+      Check(Shutdown.Command().FileName==Path.Combine(Environment.SystemDirectory,"shutdown.exe"),"shutdown uses trusted Windows executable");Check(!Shutdown.Command().Arguments.Contains("/f"),"shutdown is immediate only after monitored delay and never forced");
       // Exhaustive low-time boundary sweep; all three integer fields are inclusive
       // and independent. This is 96,746 exact cases, not a sample.
       for(var hours=0;hours<=25;hours++)for(var minutes=0;minutes<=60;minutes++)for(var seconds=0;seconds<=60;seconds++){

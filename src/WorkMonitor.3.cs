@@ -122,6 +122,7 @@ public static class Updater {
             if (Path.GetFullPath(path) != Path.Combine(owned, "job.json") || Path.GetFullPath(job.stage) != Path.Combine(owned, "package") || Path.GetFullPath(job.target).TrimEnd('\\') == owned) throw new IOException("Invalid update job.");
             try { using (var parent = Process.GetProcessById(job.parent)) if (parent.StartTime.ToUniversalTime().Ticks == job.started && !parent.WaitForExit(120000)) throw new IOException("Application did not close."); }
             catch (ArgumentException) {}
+            catch (InvalidOperationException) {}
             using (var mutex = new System.Threading.Mutex(false, mutexName)) {
                 bool owns = false; try { owns = mutex.WaitOne(5000); } catch (System.Threading.AbandonedMutexException) { owns = true; }
                 if (!owns) throw new IOException("Work Monitor is still open.");

@@ -262,6 +262,7 @@ namespace WorkMonitor
   {
    if (disposed) throw new ObjectDisposedException("QuotaSource");
    if (server != null && !server.HasExited) return;
+   StopServer();
    var path = FindCodex(); if (path == null) throw new IOException("CODEX_NOT_INSTALLED");
    var info = new ProcessStartInfo(path, "app-server") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8, WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory };
    info.EnvironmentVariables["CODEX_HOME"] = root;
