@@ -4,7 +4,7 @@ namespace WorkMonitor { public static class ChatGptTests { [DllImport("winsqlite
 /// Flags 6 are SQLITE_OPEN_READWRITE|SQLITE_OPEN_CREATE. Strings go in as NUL-terminated UTF-8
 /// because the imports take raw bytes.
 /// </summary>
-static void Create(string path,string sql){IntPtr db;int opened=sqlite3_open_v2(Encoding.UTF8.GetBytes(path+"\0"),out db,6,IntPtr.Zero);try{if(opened!=0||sqlite3_exec(db,Encoding.UTF8.GetBytes(sql+"\0"),IntPtr.Zero,IntPtr.Zero,IntPtr.Zero)!=0)throw new IOException("Catalog fixture creation failed");}finally{if(db!=IntPtr.Zero)sqlite3_close(db);}}
+public static void Create(string path,string sql){IntPtr db;int opened=sqlite3_open_v2(Encoding.UTF8.GetBytes(path+"\0"),out db,6,IntPtr.Zero);try{if(opened!=0||sqlite3_exec(db,Encoding.UTF8.GetBytes(sql+"\0"),IntPtr.Zero,IntPtr.Zero,IntPtr.Zero)!=0)throw new IOException("Catalog fixture creation failed");}finally{if(db!=IntPtr.Zero)sqlite3_close(db);}}
 static void Account(string root,string account,string user){File.WriteAllText(Path.Combine(root,".codex-global-state.json"),new JavaScriptSerializer().Serialize(new Dictionary<string,object>{{"environment-catalog-cache-v1",new{accountId=account,userId=user}}}));}
 /// <summary>
 /// The first Read runs before the sqlite folder exists. The fixture has one matching row, then rows

@@ -104,7 +104,7 @@ namespace WorkMonitor {
 </StackPanel></ScrollViewer></Grid>");
    Grid grid=(Grid)Content;
    // The quota refresh button and the 30-second quota timer share QuotaRefresh_Click.
-   quotaScroll=(ScrollViewer)grid.FindName("quotaScroll");quotaCards=(WrapPanel)grid.FindName("quotaCards");quotaTitle=(TextBlock)grid.FindName("quotaTitle");quotaStamp=(TextBlock)grid.FindName("quotaStamp");quotaSummary=(TextBlock)grid.FindName("quotaSummary");quotaButton=(Button)grid.FindName("quotaButton");quotaRefresh=(Button)grid.FindName("quotaRefresh");quotaRefresh.Click+=async delegate {await QuotaRefresh_Click(null,null);};quotaButton.Click+=delegate {ShowQuotas();};
+   quotaScroll=(ScrollViewer)grid.FindName("quotaScroll");quotaCards=(WrapPanel)grid.FindName("quotaCards");quotaTitle=(TextBlock)grid.FindName("quotaTitle");quotaStamp=(TextBlock)grid.FindName("quotaStamp");quotaSummary=(TextBlock)grid.FindName("quotaSummary");quotaButton=(Button)grid.FindName("quotaButton");quotaRefresh=(Button)grid.FindName("quotaRefresh");quotaRefresh.Click+=QuotaRefreshClick;quotaButton.Click+=delegate {ShowQuotas();};
    // Fixture windows always show the startup option unchecked and never write the startup entry.
    startupOption=(CheckBox)grid.FindName("startupOption");startupOption.IsChecked=!fixture && StartupEnabled(StartupKey,StartupName);startupOption.Click+=delegate{
     if(fixture)return;
@@ -115,7 +115,7 @@ namespace WorkMonitor {
     catch(Exception error){startupOption.IsChecked=!current;MessageBox.Show(this,(english?"Could not change automatic startup: ":"Le lancement automatique n’a pas pu être modifié : ")+error.Message,"Work Monitor",MessageBoxButton.OK,MessageBoxImage.Warning);}
    };
    // A manual check passes true and prompts; the five-minute timer passes false and stays silent.
-   update=(Button)grid.FindName("update");updateStatus=(TextBlock)grid.FindName("updateStatus");update.Click+=async delegate {await UpdateNow(true,false);};
+   update=(Button)grid.FindName("update");updateStatus=(TextBlock)grid.FindName("updateStatus");update.Click+=CheckUpdateClick;
    subtitle=(TextBlock)grid.FindName("subtitle");badge=(TextBlock)grid.FindName("badge");state=(TextBlock)grid.FindName("state");estimated=(TextBlock)grid.FindName("estimated");count=(TextBlock)grid.FindName("count");coverage=(TextBlock)grid.FindName("coverage");footer=(TextBlock)grid.FindName("footer");labelMinutes=(TextBlock)grid.FindName("labelMinutes");hours=(TextBox)grid.FindName("hours");seconds=(TextBox)grid.FindName("seconds");labelHours=(TextBlock)grid.FindName("labelHours");labelSeconds=(TextBlock)grid.FindName("labelSeconds");delayError=(TextBlock)grid.FindName("delayError");minutes=(TextBox)grid.FindName("minutes");search=(TextBox)grid.FindName("search");arm=(Button)grid.FindName("arm");cancel=(Button)grid.FindName("cancel");
    folder=(Button)grid.FindName("folder");open=(Button)grid.FindName("open");language=(ComboBox)grid.FindName("language");table=(DataGrid)grid.FindName("table");conversationTabs=(TabControl)grid.FindName("conversationTabs");localTab=(TabItem)grid.FindName("localTab");chatTab=(TabItem)grid.FindName("chatTab");chatTable=(DataGrid)grid.FindName("chatTable");chatNote=(TextBlock)grid.FindName("chatNote");
    // Changing the selected tab must repaint the table it shows.
@@ -171,8 +171,8 @@ namespace WorkMonitor {
    // Sessions are rescanned every second, quotas every 30 seconds, and updates are checked every
    // five minutes.
    timer.Interval=TimeSpan.FromSeconds(1);timer.Start();
-   quotaTimer.Interval=TimeSpan.FromSeconds(30);quotaTimer.Tick+=async delegate{await QuotaRefresh_Click(null,null);};quotaTimer.Start();
-   updateTimer.Interval=TimeSpan.FromMinutes(5);updateTimer.Tick+=async delegate{await UpdateNow(false,true);};updateTimer.Start();
+   quotaTimer.Interval=TimeSpan.FromSeconds(30);quotaTimer.Tick+=QuotaTimerTick;quotaTimer.Start();
+   updateTimer.Interval=TimeSpan.FromMinutes(5);updateTimer.Tick+=UpdateTimerTick;updateTimer.Start();
    // An enabled startup entry is rewritten on every launch and failures are ignored. A hidden
    // start keeps the window shown but fully transparent and out of the taskbar.
    if(startupOption.IsChecked==true)try{WriteStartup(true,StartupKey,StartupName);}catch{}if(startHidden){Opacity=0;ShowInTaskbar=false;}

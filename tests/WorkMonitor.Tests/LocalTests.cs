@@ -13,14 +13,14 @@ public class LocalTests {
             File.WriteAllText(Path.Combine(root, "active.jsonl"), Fixture.Event("task_started"));
             File.WriteAllText(Path.Combine(root, "idle.jsonl"), Fixture.Event("task_started") + Fixture.Event("task_complete"));
             string row = "INSERT INTO threads VALUES('{0}','{0} title','" + root + "/{1}.jsonl','{2}',{3},{4},{5},'{6}','{7}');";
-            Fixture.Sql(Path.Combine(root, "state_5.sqlite"), "CREATE TABLE projects(id TEXT,name TEXT);INSERT INTO projects VALUES('p','Studio');" +
+            ChatGptTests.Create(Path.Combine(root, "state_5.sqlite"), "CREATE TABLE projects(id TEXT,name TEXT);INSERT INTO projects VALUES('p','Studio');" +
                 "CREATE TABLE threads(id TEXT,title TEXT,rollout_path TEXT,source TEXT,archived INTEGER,updated_at INTEGER,project_id TEXT,thread_source TEXT,history_mode TEXT);" +
                 string.Format(row, "active", "active", "cli", 0, 10, "'p'", "", "legacy") + string.Format(row, "idle", "idle", "cli", 0, 20, "NULL", "", "legacy") +
                 string.Format(row, "parent", "idle", "cli", 0, 30, "NULL", "", "legacy") +
                 string.Format(row, "child", "active", "{\"subagent\":{\"thread_spawn\":{\"parent_thread_id\":\"parent\"}}}", 0, 31, "NULL", "subagent", "legacy") +
                 string.Format(row, "archived", "idle", "cli", 1, 40, "NULL", "", "legacy") + string.Format(row, "lost", "none", "cli", 0, 50, "NULL", "", "legacy") +
                 string.Format(row, "paged", "none", "cli", 0, 60, "NULL", "", "paginated"));
-            Fixture.Sql(Path.Combine(root, "thread_history_1.sqlite"), "CREATE TABLE thread_turns(thread_id TEXT,status TEXT,completed_at INTEGER,rollout_ordinal INTEGER,started_at INTEGER);" +
+            ChatGptTests.Create(Path.Combine(root, "thread_history_1.sqlite"), "CREATE TABLE thread_turns(thread_id TEXT,status TEXT,completed_at INTEGER,rollout_ordinal INTEGER,started_at INTEGER);" +
                 "INSERT INTO thread_turns VALUES('paged','completed',100,1,90);INSERT INTO thread_turns VALUES('paged','inProgress',NULL,2,200);");
             var read = new LocalSource(root).Read();
             var rows = read.Rows.ToDictionary(r => r.Id);
