@@ -95,7 +95,7 @@ namespace WorkMonitor
      string parent = null;
      // If the source JSON is malformed or lacks a subagent object, the whole snapshot is marked
      // SOURCE_SCHEMA. The row is still kept, and it has no parent.
-     if (row[3].StartsWith("{")) try { var source = serializer.DeserializeObject(row[3]) as Dictionary<string, object>; var subagent = source["subagent"] as Dictionary<string, object>; object marker; if (subagent.TryGetValue("thread_spawn", out marker)) parent = RolloutReader.Value((Dictionary<string, object>)marker, "parent_thread_id"); } catch { s.Error = "SOURCE_SCHEMA"; }
+     if (row[3].StartsWith("{")) try { var source = serializer.DeserializeObject(row[3]) as Dictionary<string, object>; var subagent = source["subagent"] as Dictionary<string, object>; object spawn; if (subagent.TryGetValue("thread_spawn", out spawn)) parent = RolloutReader.Value((Dictionary<string, object>)spawn, "parent_thread_id"); } catch { s.Error = "SOURCE_SCHEMA"; }
      all[row[0]] = a;
      if (!string.IsNullOrEmpty(parent)) links[row[0]] = parent;
      else if (row[7] != "subagent") { double t; double.TryParse(row[5], System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out t); chats[row[0]] = new Conversation { Id = row[0], Title = promptTitles.ContainsKey(row[0]) ? promptTitles[row[0]] : row[1], State = a, StateReason = a == Activity.Unknown ? "LOCAL_HISTORY_UNAVAILABLE" : null, Updated = t, Project = row[6], Source = "local", Url = "codex://threads/" + row[0] }; }
@@ -195,7 +195,7 @@ namespace WorkMonitor
   static long? Integer(object value) { long result; return value != null && long.TryParse(Text(value), System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out result) && result >= 0 ? result : (long?)null; }
   public static QuotaSnapshot Parse(object limits, object usage, object account, DateTime today)
   {
-   System.Globalization.CultureInfo en = System.Globalization.CultureInfo.InvariantCulture;
+   System.Globalization.CultureInfo invariant = System.Globalization.CultureInfo.InvariantCulture;
    var result = new QuotaSnapshot { Plan = Text(Get(Get(account, "account"), "planType")), AccountKey = Text(Get(Get(account, "account"), "email")) };
    var many = Get(limits, "rateLimitsByLimitId") as Dictionary<string, object>;
    // The per-limit map is preferred when it has entries. Otherwise the single rateLimits object is
@@ -213,7 +213,7 @@ namespace WorkMonitor
      var window = Get(family, key); if (window == null) continue;
      // A used percentage is kept only if it is finite and non-negative. Anything else leaves Used
      // null, so Remaining is also null.
-     double? used = null; double value; var rawUsed = Get(window, "usedPercent"); if (rawUsed != null && double.TryParse(Text(rawUsed), System.Globalization.NumberStyles.Float, en, out value) && !double.IsNaN(value) && !double.IsInfinity(value) && value >= 0) used = value;
+     double? used = null; double value; var rawUsed = Get(window, "usedPercent"); if (rawUsed != null && double.TryParse(Text(rawUsed), System.Globalization.NumberStyles.Float, invariant, out value) && !double.IsNaN(value) && !double.IsInfinity(value) && value >= 0) used = value;
      result.Windows.Add(new QuotaWindow { Bucket = bucket, Plan = plan, Used = used, Minutes = Integer(Get(window, "windowDurationMins")), Reset = Integer(Get(window, "resetsAt")) });
     }
     var credits = Get(family, "credits");
@@ -221,10 +221,10 @@ namespace WorkMonitor
    }
    result.TotalTokens = Integer(Get(Get(usage, "summary"), "lifetimeTokens"));
    var days = Get(usage, "dailyUsageBuckets") as System.Collections.IEnumerable;
-   if (days != null) foreach (var day in days) { var date = Text(Get(day, "startDate")); var tokens = Integer(Get(day, "tokens")); DateTime parsed; if (tokens != null && DateTime.TryParseExact(date, "yyyy-MM-dd", en, System.Globalization.DateTimeStyles.None, out parsed)) result.Days.Add(Tuple.Create(date, tokens.Value)); }
+   if (days != null) foreach (var day in days) { var date = Text(Get(day, "startDate")); var tokens = Integer(Get(day, "tokens")); DateTime parsed; if (tokens != null && DateTime.TryParseExact(date, "yyyy-MM-dd", invariant, System.Globalization.DateTimeStyles.None, out parsed)) result.Days.Add(Tuple.Create(date, tokens.Value)); }
    // Today's count is set only when exactly one bucket matches the date. Duplicate or missing
    // buckets leave it null. The date is compared against the UtcNow passed in by Read.
-   var matching = result.Days.Where(d => d.Item1 == today.ToString("yyyy-MM-dd", en)).ToList(); if (matching.Count == 1) result.TodayTokens = matching[0].Item2;
+   var matching = result.Days.Where(d => d.Item1 == today.ToString("yyyy-MM-dd", invariant)).ToList(); if (matching.Count == 1) result.TodayTokens = matching[0].Item2;
    return result;
   }
   public static string PlanName(string plan, bool en) { switch (plan.ToLowerInvariant()) { case "free": return "ChatGPT Free"; case "go": return "ChatGPT Go"; case "plus": return "ChatGPT Plus"; case "pro": case "prolite": return "ChatGPT Pro"; case "team": case "business": return "ChatGPT Business"; case "enterprise": return "ChatGPT Enterprise"; case "edu": return "ChatGPT Edu"; default: return plan.Length > 0 ? "ChatGPT · " + plan : (en ? "Plan unavailable" : "Forfait indisponible"); } }

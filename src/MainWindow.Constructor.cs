@@ -103,7 +103,7 @@ namespace WorkMonitor {
  <WrapPanel Name='pageFooter' Margin='0,15,0,0'><TextBlock Name='footer' Foreground='#b6c4ce' TextWrapping='Wrap' MaxWidth='{Binding ActualWidth, ElementName=pageFooter}' VerticalAlignment='Center' Margin='0,0,15,8'/><Button Name='open' Margin='0,0,0,8' VerticalAlignment='Center'/></WrapPanel>
 </StackPanel></ScrollViewer></Grid>");
    Grid grid=(Grid)Content;
-   // The quota refresh button and the 30-second quota timer share QuotaRefresh_Click.
+   // The quota refresh button and the 30-second quota timer share RefreshQuotas.
    quotaScroll=(ScrollViewer)grid.FindName("quotaScroll");quotaCards=(WrapPanel)grid.FindName("quotaCards");quotaTitle=(TextBlock)grid.FindName("quotaTitle");quotaStamp=(TextBlock)grid.FindName("quotaStamp");quotaSummary=(TextBlock)grid.FindName("quotaSummary");quotaButton=(Button)grid.FindName("quotaButton");quotaRefresh=(Button)grid.FindName("quotaRefresh");quotaRefresh.Click+=QuotaRefreshClick;quotaButton.Click+=delegate {ShowQuotas();};
    // Fixture windows always show the startup option unchecked and never write the startup entry.
    startupOption=(CheckBox)grid.FindName("startupOption");startupOption.IsChecked=!fixture && StartupEnabled(StartupKey,StartupName);startupOption.Click+=delegate{

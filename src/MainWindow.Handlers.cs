@@ -16,7 +16,6 @@ using WpfApplication = System.Windows.Application;
 using WinForms = System.Windows.Forms;
 using Drawing = System.Drawing;
 using Microsoft.Win32;
-using IO = System.IO.Path;
 
 namespace WorkMonitor {
 public sealed partial class MainWindow : Window {
@@ -67,7 +66,7 @@ public sealed partial class MainWindow : Window {
             check(footer.Top >= -1 && footer.Bottom <= window.pageScroll.ActualHeight + 1, "footer reachable through page scrolling " + label);
             // The screenshot is taken here, after scrolling to the footer, so that the short
             // 1100x650 French layout is captured with its bottom in view.
-            if (!inEnglish && scale == 1 && size.Width == 1100 && size.Height == 650) window.CaptureLayout(IO.Combine(folder, "layout-short-bottom.png"));
+            if (!inEnglish && scale == 1 && size.Width == 1100 && size.Height == 650) window.CaptureLayout(Path.Combine(folder, "layout-short-bottom.png"));
             // Switches to the ChatGPT tab and then back to tab 0, calling Render each time.
             // Without switching back, the next iteration would start on the wrong tab.
             window.conversationTabs.SelectedIndex = 1; window.Render(); SettleResponsive(window);
@@ -76,7 +75,7 @@ public sealed partial class MainWindow : Window {
             // Scrolls back to the top before the next size so that the earlier BringIntoView does
             // not carry over into the following measurements.
             window.pageScroll.ScrollToTop(); SettleResponsive(window);
-            if (!inEnglish && scale == 1 && (size.Width == 1100 || size.Width == 540)) window.CaptureLayout(IO.Combine(folder, "layout-" + (int)size.Width + "x" + (int)size.Height + ".png"));
+            if (!inEnglish && scale == 1 && (size.Width == 1100 || size.Width == 540)) window.CaptureLayout(Path.Combine(folder, "layout-" + (int)size.Width + "x" + (int)size.Height + ".png"));
           }
         }
       }
@@ -130,7 +129,7 @@ public sealed partial class MainWindow : Window {
   void QuotaInfoClick(object sender, RoutedEventArgs e) { ShowQuotas(); }
 
   async void QuotaRefreshClick(object sender, RoutedEventArgs e) {
-    await QuotaRefresh_Click(sender, e);
+    await RefreshQuotas();
   }
 
   /// <summary>
@@ -203,7 +202,7 @@ public sealed partial class MainWindow : Window {
   void OnClosed(object sender, EventArgs e) {
     // On close, a status icon is written from the red icon bytes and applied to the shortcuts and
     // icon resource. Any failure here is ignored so that shutdown continues.
-    if (!fixture && shellRedIcon != null) { try { ShellIdentity.IconWriteResult base_ = ShellIdentity.WriteActivityIcon(IO.Combine(AppDomain.CurrentDomain.BaseDirectory, "assets", "minecraft-bed.ico"), IO.Combine(IO.GetDirectoryName(shellRedIcon), "bed-status.ico"), File.ReadAllBytes(shellRedIcon)); ShellIdentity.UpdateActivityShortcuts(base_.Path); ShellIdentity.RefreshIconResource(base_.Path); } catch { } }
+    if (!fixture && shellRedIcon != null) { try { ShellIdentity.IconWriteResult status = ShellIdentity.WriteActivityIcon(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "assets", "minecraft-bed.ico"), Path.Combine(Path.GetDirectoryName(shellRedIcon), "bed-status.ico"), File.ReadAllBytes(shellRedIcon)); ShellIdentity.UpdateActivityShortcuts(status.Path); ShellIdentity.RefreshIconResource(status.Path); } catch { } }
     // Setting closed is the first step, so queued dispatcher work such as the WindowHook callback
     // sees it and does nothing. All timers and the quota source are released here.
     closed = true; DisposeTray(); stop.Cancel(); timer.Stop(); quotaTimer.Stop(); updateTimer.Stop(); quotaSource.Dispose();
@@ -232,7 +231,7 @@ public sealed partial class MainWindow : Window {
     // The quota poll is started first and awaited last, so it runs alongside the conversation poll
     // and the update check instead of delaying them.
     if (!InitializeStartupWindow()) return;
-    Task quotaPoll = QuotaRefresh_Click(null, null);
+    Task quotaPoll = RefreshQuotas();
     await SampleAsync();
     await UpdateNow(false, startHidden);
     await quotaPoll;
@@ -240,7 +239,7 @@ public sealed partial class MainWindow : Window {
 
   async void TimerTick(object sender, EventArgs e) { await SampleAsync(); }
 
-  async void QuotaTimerTick(object sender, EventArgs e) { await QuotaRefresh_Click(null, null); }
+  async void QuotaTimerTick(object sender, EventArgs e) { await RefreshQuotas(); }
 
   async void UpdateTimerTick(object sender, EventArgs e) { await UpdateNow(false, true); }
 

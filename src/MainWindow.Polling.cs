@@ -26,7 +26,7 @@ namespace WorkMonitor
     {
         private bool closed;
         private bool quotaBusy;
-        private async Task QuotaRefresh_Click(object sender, RoutedEventArgs e)
+        private async Task RefreshQuotas()
         {
             // The busy flag and the disabled button keep a second read from starting while one is
             // awaited; fixture mode never reads live quotas.

@@ -61,7 +61,7 @@ public sealed partial class MainWindow : Window{
   footer.Text=(english?"Refresh: 1 s + read time · ":"Actualisation : 1 s + temps de lecture · ")+DateTime.Now.ToString("HH:mm:ss")+(shellIconError.Length==0?"":(english?" · Windows icon: retrying synchronization":" · Icône Windows : nouvelle tentative en cours"));
   // The same parse that shows the hint also gates the arm button, so an invalid delay can never be
   // armed.
-  bool valid=StopController.ParseDelay(hours.Text,minutes.Text,seconds.Text,out long seconds0);
+  bool valid=StopController.ParseDelay(hours.Text,minutes.Text,seconds.Text,out long delay);
   delayError.Text=valid?(english?"Blank delay: 5 minutes. Windows shutdown respects apps with unsaved files.":"Délai vide : 5 minutes. L’arrêt Windows respecte les applications ayant des fichiers non enregistrés."):(english?"Non-negative whole hours; minutes and seconds 0–59. Delay must be positive. Values too large to calculate are rejected.":"Heures entières positives ou nulles ; minutes et secondes 0–59. Délai supérieur à zéro. Valeurs trop grandes pour être calculées refusées.");
   // The delay fields and folder stay locked while armed, so the running countdown cannot change
   // under the user.

@@ -59,7 +59,7 @@ public sealed partial class MainWindow : Window {
 
   public void QuitFromTray() { allowExit = true; Close(); }
 
-  public void allowSessionExit() { allowExit = true; }
+  public void AllowSessionExit() { allowExit = true; }
 
   void RestoreFromTray() {
     if (closed) return;

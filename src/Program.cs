@@ -12,7 +12,7 @@ namespace WorkMonitor
     ShellIdentity.Initialize(args.Any(a=>a.StartsWith("--self-test",StringComparison.Ordinal)||a.StartsWith("--preview",StringComparison.Ordinal)));
     if(args.Length==2&&args[0]=="--shell-register")
     {
-     System.IO.File.WriteAllText(args[1],"AppId="+ShellIdentity.ProcessId()+"\nRepairedPins="+ShellIdentity.RegisterInstalled());
+     System.IO.File.WriteAllText(args[1],"AppId="+ShellIdentity.ProcessAppId()+"\nRepairedPins="+ShellIdentity.RegisterInstalled());
      return 0;
     }
     // The progress file is written before the worker runs so a parent process can tell the worker
@@ -95,7 +95,7 @@ namespace WorkMonitor
      }
      try{ShellIdentity.RegisterInstalled();}catch{}
      var window=new MainWindow(false,args.Contains("--en"),args.Contains("--tray"));
-     app.SessionEnding+=(s,e)=>window.allowSessionExit();
+     app.SessionEnding+=(s,e)=>window.AllowSessionExit();
      try{app.Run(window);}finally{mutex.ReleaseMutex();}
     }
     return 0;
@@ -121,15 +121,15 @@ namespace WorkMonitor
   {
    // Errors are reported in the snapshot rather than thrown; rows read before a failure stay in
    // the result along with the error code.
-   var empty=new Snapshot{Complete=false,Error="CHATGPT_STATUS_UNAVAILABLE"};
+   var snapshot=new Snapshot{Complete=false,Error="CHATGPT_STATUS_UNAVAILABLE"};
    try
    {
-    string db=System.IO.Path.Combine(root,"sqlite","codex-dev.db"); if(!System.IO.File.Exists(db)){empty.Error="CHATGPT_CATALOG_UNAVAILABLE";return empty;}
+    string db=System.IO.Path.Combine(root,"sqlite","codex-dev.db"); if(!System.IO.File.Exists(db)){snapshot.Error="CHATGPT_CATALOG_UNAVAILABLE";return snapshot;}
     var serializer=new System.Web.Script.Serialization.JavaScriptSerializer{MaxJsonLength=8*1024*1024};
     var global=serializer.DeserializeObject(System.IO.File.ReadAllText(System.IO.Path.Combine(root,".codex-global-state.json"))) as System.Collections.Generic.Dictionary<string,object>;
-    object catalog; if(global==null||!global.TryGetValue("environment-catalog-cache-v1",out catalog)){empty.Error="CHATGPT_ACCOUNT_UNKNOWN";return empty;}
+    object catalog; if(global==null||!global.TryGetValue("environment-catalog-cache-v1",out catalog)){snapshot.Error="CHATGPT_ACCOUNT_UNKNOWN";return snapshot;}
     var env=catalog as System.Collections.Generic.Dictionary<string,object>; string account=Text(env,"accountId"),user=Text(env,"userId");
-    if(account.Length==0||user.Length==0){empty.Error="CHATGPT_ACCOUNT_UNKNOWN";return empty;}
+    if(account.Length==0||user.Length==0){snapshot.Error="CHATGPT_ACCOUNT_UNKNOWN";return snapshot;}
     // The host id is built from account and user and embedded in the SQL with single quotes
     // doubled, so a quote in either value cannot end the string literal.
     string host="chatgpt:"+account+":"+user,sql="SELECT thread_id,display_title,source_updated_at FROM local_thread_catalog WHERE source_kind='chatgpt' AND coalesce(missing_candidate,0)=0 AND host_id='"+host.Replace("'","''")+"'";
@@ -143,11 +143,11 @@ namespace WorkMonitor
      // An unparsable, NaN or infinite timestamp becomes 0 so sorting by Updated stays well
      // defined.
      if(double.IsNaN(local)||double.IsInfinity(local))local=0;
-     empty.Rows.Add(new Conversation{Id="chatgpt:"+key,Title=string.IsNullOrWhiteSpace(r[1])?"ChatGPT":r[1],Project="",Source="chatgpt",State=Activity.Unknown,Updated=local,Url="https://chatgpt.com/c/"+key});
+     snapshot.Rows.Add(new Conversation{Id="chatgpt:"+key,Title=string.IsNullOrWhiteSpace(r[1])?"ChatGPT":r[1],Project="",Source="chatgpt",State=Activity.Unknown,Updated=local,Url="https://chatgpt.com/c/"+key});
     }
    }
-   catch{empty.Error="CHATGPT_CATALOG_UNAVAILABLE";}
-   return empty;
+   catch{snapshot.Error="CHATGPT_CATALOG_UNAVAILABLE";}
+   return snapshot;
   }
   static string Text(System.Collections.Generic.Dictionary<string,object> d,string key){object v;return d==null||!d.TryGetValue(key,out v)||!(v is string)?"":(string)v;}
  }

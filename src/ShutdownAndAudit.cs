@@ -29,14 +29,14 @@ public static class Shutdown {
 }
 public static class TestDesktop {
   const string Prefix="WorkMonitorAudit_";
-  [StructLayout(LayoutKind.Sequential,CharSet=CharSet.Unicode)] struct Startup{public uint size;public string reserved;public string desktop;public string title;public uint x;public uint y;public uint width;public uint height;public uint xChars;public uint yChars;public uint fill;public uint flags;public ushort show;public ushort reservedBytes;public IntPtr reservedData;public IntPtr input;public IntPtr output;public IntPtr error;}
-  [StructLayout(LayoutKind.Sequential)] struct Child{public IntPtr process;public IntPtr thread;public uint pid;public uint tid;}
+  [StructLayout(LayoutKind.Sequential,CharSet=CharSet.Unicode)] struct StartupInfo{public uint size;public string reserved;public string desktop;public string title;public uint x;public uint y;public uint width;public uint height;public uint xChars;public uint yChars;public uint fill;public uint flags;public ushort show;public ushort reservedBytes;public IntPtr reservedData;public IntPtr input;public IntPtr output;public IntPtr error;}
+  [StructLayout(LayoutKind.Sequential)] struct ProcessInformation{public IntPtr process;public IntPtr thread;public uint pid;public uint tid;}
   [DllImport("user32.dll",CharSet=CharSet.Unicode,SetLastError=true)] static extern IntPtr CreateDesktop(string name,IntPtr device,IntPtr mode,uint flags,uint access,IntPtr security);
   [DllImport("user32.dll")] static extern bool CloseDesktop(IntPtr desktop);
   [DllImport("user32.dll")] static extern IntPtr GetThreadDesktop(uint thread);
   [DllImport("user32.dll",CharSet=CharSet.Unicode,SetLastError=true)] static extern bool GetUserObjectInformation(IntPtr obj,int index,StringBuilder text,uint bytes,out uint needed);
   [DllImport("kernel32.dll")] static extern uint GetCurrentThreadId();
-  [DllImport("kernel32.dll",CharSet=CharSet.Unicode,SetLastError=true)] static extern bool CreateProcess(string exe,StringBuilder command,IntPtr processSecurity,IntPtr threadSecurity,bool inherit,uint flags,IntPtr env,string directory,ref Startup startup,out Child child);
+  [DllImport("kernel32.dll",CharSet=CharSet.Unicode,SetLastError=true)] static extern bool CreateProcess(string exe,StringBuilder command,IntPtr processSecurity,IntPtr threadSecurity,bool inherit,uint flags,IntPtr env,string directory,ref StartupInfo startup,out ProcessInformation child);
   [DllImport("kernel32.dll")] static extern uint WaitForSingleObject(IntPtr handle,uint ms);
   [DllImport("kernel32.dll")] static extern bool GetExitCodeProcess(IntPtr process,out uint code);
   [DllImport("kernel32.dll")] static extern bool TerminateProcess(IntPtr process,uint code);
@@ -65,11 +65,11 @@ public static class TestDesktop {
     // 0x1ff asks for full desktop access so the child can create windows on it.
     IntPtr desktop=CreateDesktop(name,IntPtr.Zero,IntPtr.Zero,0,0x1ff,IntPtr.Zero);
     if(desktop==IntPtr.Zero)throw new Win32Exception(Marshal.GetLastWin32Error(),"Cannot isolate GUI audit; no test window was opened on your desktop.");
-    var child=new Child();
+    var child=new ProcessInformation();
     try {
       string exe=Process.GetCurrentProcess().MainModule.FileName;
       // Setting lpDesktop makes the child start on the hidden desktop instead of the user's.
-      var startup=new Startup{size=(uint)Marshal.SizeOf(typeof(Startup)),desktop=name};
+      var startup=new StartupInfo{size=(uint)Marshal.SizeOf(typeof(StartupInfo)),desktop=name};
       var command=new StringBuilder(Quote(exe));foreach(var arg in args)command.Append(' ').Append(Quote(arg));
       // 0x08000000 keeps a console from appearing, and no handles are inherited. The working
       // directory is set to the executable's folder.
@@ -92,7 +92,7 @@ public static class TestDesktop {
   /// RunProcess carry Prefix. The 256-character builder matches the 512-byte size passed in, since
   /// the call is Unicode.
   /// </summary>
-  public static bool IsIsolated { get {uint n;var n2=new StringBuilder(256);return GetUserObjectInformation(GetThreadDesktop(GetCurrentThreadId()),2,n2,512,out n)&&n2.ToString().StartsWith(Prefix,StringComparison.Ordinal);} }
+  public static bool IsIsolated { get {uint needed;var name=new StringBuilder(256);return GetUserObjectInformation(GetThreadDesktop(GetCurrentThreadId()),2,name,512,out needed)&&name.ToString().StartsWith(Prefix,StringComparison.Ordinal);} }
   /// <summary>
   /// Software rendering keeps WPF off the GPU while drawing on a desktop nobody can see. The
   /// isolation check stops the test windows from opening over the user's work.
