@@ -273,7 +273,7 @@ namespace WorkMonitor
    // The error stream is drained so a full stderr pipe cannot block the server. A read left over
    // from an earlier process is dropped.
    server.ErrorDataReceived += delegate { }; server.BeginErrorReadLine(); pendingLine = null;
-   Call("initialize", new { clientInfo = new { name = "work_monitor", title = "Work Monitor", version = "0.4.28" }, capabilities = new { experimentalApi = true } });
+   Call("initialize", new { clientInfo = new { name = "work_monitor", title = "Work Monitor", version = Updater.Current }, capabilities = new { experimentalApi = true } });
    Send(new { method = "initialized" });
   }
   void Send(object request) { server.StandardInput.WriteLine(json.Serialize(request)); server.StandardInput.Flush(); }

@@ -29,7 +29,7 @@ namespace WorkMonitor {
    if(!preview) try{if(File.Exists(settings)){string[] saved=File.ReadAllLines(settings);if(saved.Length>0)english=saved[0].Trim()=="en";if(saved.Length>1&&!string.IsNullOrWhiteSpace(saved[1]))root=saved[1];if(saved.Length>2)minimizeToTray=saved[2].Trim()!="taskbar";}}catch{}
    local=new LocalSource(root);
    quotaSource=new QuotaSource(root);
-   Title="Work Monitor · 0.4.28";
+   Title="Work Monitor · "+Updater.Current;
    Width=1100;Height=860;MinWidth=540;MinHeight=340;
    // The largest frame of the embedded icon is used. If the resource is missing or fails to
    // decode, Icon stays null and the window runs without the bed icon.
@@ -167,7 +167,7 @@ namespace WorkMonitor {
    timer.Tick+=TimerTick;
    // Preview fills in fixed sample quotas, update status and rows, then returns before any timer
    // starts, so it never scans, polls quotas or checks for updates.
-   if(preview){quotas=QuotaParser.Parse(new JavaScriptSerializer().DeserializeObject("{\"rateLimits\":{\"limitId\":\"codex\",\"planType\":\"plus\",\"primary\":{\"usedPercent\":35,\"windowDurationMins\":300,\"resetsAt\":1791620000}}}"),new JavaScriptSerializer().DeserializeObject("{\"summary\":{\"lifetimeTokens\":1234567},\"dailyUsageBuckets\":[{\"startDate\":\"2026-10-09\",\"tokens\":12345}]}"),null,new DateTime(2026,10,9));quotas.ReadAt=DateTime.Now;SetUpdateStatus("current","0.4.28");InitFixtures();latest=new Snapshot{Complete=true,Rows=samples};Translate();Render();return;}
+   if(preview){quotas=QuotaParser.Parse(new JavaScriptSerializer().DeserializeObject("{\"rateLimits\":{\"limitId\":\"codex\",\"planType\":\"plus\",\"primary\":{\"usedPercent\":35,\"windowDurationMins\":300,\"resetsAt\":1791620000}}}"),new JavaScriptSerializer().DeserializeObject("{\"summary\":{\"lifetimeTokens\":1234567},\"dailyUsageBuckets\":[{\"startDate\":\"2026-10-09\",\"tokens\":12345}]}"),null,new DateTime(2026,10,9));quotas.ReadAt=DateTime.Now;SetUpdateStatus("current",Updater.Current);InitFixtures();latest=new Snapshot{Complete=true,Rows=samples};Translate();Render();return;}
    // Sessions are rescanned every second, quotas every 30 seconds, and updates are checked every
    // five minutes.
    timer.Interval=TimeSpan.FromSeconds(1);timer.Start();

@@ -93,12 +93,12 @@ public sealed partial class MainWindow : Window
         // as one program path. The --tray flag starts the app in the notification area.
         return "\""+Assembly.GetExecutingAssembly().Location+"\" --tray";
     }
-    static bool StartupEnabled(string runKey=@"Software\Microsoft\Windows\CurrentVersion\Run",string name="Bramevex.WorkMonitor")
+    static bool StartupEnabled(string runKey=StartupKey,string name=StartupName)
     {
         // A missing key, a missing value or any registry error all count as disabled.
         try { using (var key=Registry.CurrentUser.OpenSubKey(runKey)) return key!=null&&key.GetValue(name)!=null; } catch { return false; }
     }
-    static void WriteStartup(bool enabled,string runKey=@"Software\Microsoft\Windows\CurrentVersion\Run",string name="Bramevex.WorkMonitor")
+    static void WriteStartup(bool enabled,string runKey=StartupKey,string name=StartupName)
     {
         var desired=StartupCommand();
         // The 260-character limit is only checked when enabling; disabling always deletes the

@@ -75,10 +75,10 @@ namespace WorkMonitor
                 var release = await Task.Run(() => Updater.Check());
                 if (closed) return;
                 // Only a strictly newer release is offered; an equal version counts as current.
-                if (Updater.ParseVersion(release.version) <= Updater.ParseVersion("0.4.28"))
+                if (Updater.ParseVersion(release.version) <= Updater.ParseVersion(Updater.Current))
                 {
-                    SetUpdateStatus("current", "0.4.28");
-                    if (manual) MessageBox.Show(this, T("Vous avez la dernière version : ", "You have the latest version: ") + "0.4.28", "Work Monitor", MessageBoxButton.OK, MessageBoxImage.Information);
+                    SetUpdateStatus("current", Updater.Current);
+                    if (manual) MessageBox.Show(this, T("Vous avez la dernière version : ", "You have the latest version: ") + Updater.Current, "Work Monitor", MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
                 }
                 SetUpdateStatus("available", release.version);

@@ -157,7 +157,7 @@ public static class UpdateTests {
     static bool Reject(Action action) { try { action(); return false; } catch { return true; } }
     public static void Run(Action<bool,string> check, string scratch) {
         check(Updater.ParseVersion("0.10.0") > Updater.ParseVersion("0.9.9"), "numeric version comparison handles double digit releases");
-        check(Updater.ParseVersion("0.4.28") == Updater.ParseVersion("0.4.28"), "current application version centralized");
+        check(Updater.ParseVersion(Updater.Current) == Updater.ParseVersion("0.4.28"), "current application version centralized");
         foreach (var malformed in new[] { "", "v0.4.28", "0.3", "0.4.28-beta", "-1.0.0", "0.4.28.0", "999999999.0.0" })
             check(Reject(() => Updater.ParseVersion(malformed)), "malformed update version rejected: " + malformed);
         var data = new byte[] { 1, 2, 3 }; var release = new Release { version = Updater.Current, bytes = data.Length, sha256 = Updater.Hash(data), download = "/workmonitor/download" };
