@@ -54,7 +54,7 @@ namespace WorkMonitor {
    // The window and its minimum sizes are clamped to the work area so they fit on small screens.
    // The Height > 0 check skips the clamp when no work area is reported. Preview windows keep
    // their fixed size.
-   if(!preview){var workArea=SystemParameters.WorkArea;if(workArea.Height>0){Height=Math.Min(Height,SystemParameters.WorkArea.Height);MinHeight=Math.Min(MinHeight,SystemParameters.WorkArea.Height);Width=Math.Min(Width,SystemParameters.WorkArea.Width);MinWidth=Math.Min(MinWidth,SystemParameters.WorkArea.Width);}}
+   if(!preview){var workArea=SystemParameters.WorkArea;if(workArea.Height>0){Height=Math.Min(Height,workArea.Height);MinHeight=Math.Min(MinHeight,workArea.Height);Width=Math.Min(Width,workArea.Width);MinWidth=Math.Min(MinWidth,workArea.Width);}}
    // The window itself is transparent; the root grid of the parsed content paints the dark
    // background.
    Background=Brushes.Transparent;

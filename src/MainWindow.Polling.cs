@@ -156,8 +156,7 @@ namespace WorkMonitor
                     if (stop.Armed && stop.Deadline != null && clock.Elapsed.TotalSeconds >= stop.Deadline.Value)
                     {
                         started = clock.Elapsed.TotalSeconds;
-                        Snapshot finalSnapshot = await Task.Run(() => chosen.Read());
-                        next = finalSnapshot;
+                        next = await Task.Run(() => chosen.Read());
                     }
                     // A read taking more than 5 seconds, for example 6.2 s, is kept but marked
                     // incomplete with SLOW_READ.

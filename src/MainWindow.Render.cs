@@ -76,9 +76,8 @@ public sealed partial class MainWindow : Window{
  void RenderRows(){ bool active=latest.Rows.Any(r=>r.State==Activity.Active); RenderTray(); SyncTaskbarIcon(); SyncPinnedActivity(active);
   // iconActive is nullable, so the first call always differs from it and sets the window icon
   // once.
-  bool? next=active;
   // The taskbar is synced again after the icon changes so it picks up the new icon.
-  if(iconActive!=next){iconActive=next;Icon=active?greenBed:redBed;SyncTaskbarIcon();}
+  if(iconActive!=active){iconActive=active;Icon=active?greenBed:redBed;SyncTaskbarIcon();}
   // Selection is remembered by Url because ItemsSource is replaced with new DisplayRow objects on
   // every render.
   if(table==null)return; string selected=table.SelectedItem is DisplayRow?((DisplayRow)table.SelectedItem).Url:null;
