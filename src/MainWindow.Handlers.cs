@@ -173,8 +173,7 @@ public sealed partial class MainWindow : Window {
     if (dialog.ShowDialog() == true) {
       // Changing the root discards every per-folder state. The quota source is disposed before
       // being replaced, a pending shutdown is cancelled, and the chat catalog goes back to its
-      // loading marker. Setting lastChatPoll to -100 is presumably meant to force an early chat
-      // poll.
+      // loading marker. Setting lastChatPoll to -100 lets the next chat poll run at once.
       root = ((TextBox)dialog.Tag).Text; local = new LocalSource(root); quotaSource.Dispose(); quotaSource = new QuotaSource(root); quotas = new QuotaSnapshot(); SaveSettings(); stop.Cancel(); latest = new Snapshot(); chatCatalog = new Snapshot { Error = "CHATGPT_LOADING" }; chatRelay = null; lastChatPoll = -100; Render();
     }
   }
